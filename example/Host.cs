@@ -101,7 +101,7 @@ public static class Host
             {
                 float distance = (float)Math.Sqrt((x - 15.5) * (x - 15.5) + (y - 15.5) * (y - 15.5));
                 bool rune = Math.Abs(x - 16) <= 1 && Math.Abs(y - 16) <= 5 || Math.Abs(y - 16) <= 1 && Math.Abs(x - 16) <= 5;
-                pixels[y * size + x] = distance > 14f ? new Color32(0, 0, 0, 0)
+                pixels[y * size + x] = distance > 14f ? new Color32(255, 255, 255, 0)
                     : distance > 11.5f || rune ? new Color32(170, 220, 40, 255)
                     : new Color32((byte)(100 + y), (byte)(100 + y), (byte)(104 + y), 255);
             }

@@ -1,6 +1,7 @@
 // Stand-in for MMHOOK's On.* hooks on the game's methods. Adding a hook wraps the chain: the
 // newest hook runs first, its orig runs the rest, and the last orig is the game's vanilla body.
-using System.Collections.Generic;
+// Hooks can't be removed here; the plugin never removes one.
+using System;
 
 namespace On.RoR2
 {
@@ -9,29 +10,16 @@ namespace On.RoR2
         public delegate void orig_OnModelInstanceDiscovered(global::RoR2.PickupDisplay self, bool isNew);
         public delegate void hook_OnModelInstanceDiscovered(orig_OnModelInstanceDiscovered orig, global::RoR2.PickupDisplay self, bool isNew);
 
-        private static readonly List<hook_OnModelInstanceDiscovered> onModelInstanceDiscoveredHooks = new List<hook_OnModelInstanceDiscovered>();
+        internal static orig_OnModelInstanceDiscovered CallOnModelInstanceDiscovered = (self, isNew) => self.VanillaOnModelInstanceDiscovered(isNew);
 
         public static event hook_OnModelInstanceDiscovered OnModelInstanceDiscovered
         {
-            add => onModelInstanceDiscoveredHooks.Add(value);
-            remove => onModelInstanceDiscoveredHooks.Remove(value);
-        }
-
-        internal static void CallOnModelInstanceDiscovered(global::RoR2.PickupDisplay self, bool isNew)
-        {
-            CallOnModelInstanceDiscovered(onModelInstanceDiscoveredHooks.Count - 1, self, isNew);
-        }
-
-        private static void CallOnModelInstanceDiscovered(int hook, global::RoR2.PickupDisplay self, bool isNew)
-        {
-            if (hook < 0)
+            add
             {
-                self.VanillaOnModelInstanceDiscovered(isNew);
+                orig_OnModelInstanceDiscovered next = CallOnModelInstanceDiscovered;
+                CallOnModelInstanceDiscovered = (self, isNew) => value(next, self, isNew);
             }
-            else
-            {
-                onModelInstanceDiscoveredHooks[hook]((self, isNew) => CallOnModelInstanceDiscovered(hook - 1, self, isNew), self, isNew);
-            }
+            remove => throw new NotSupportedException();
         }
     }
 
@@ -40,24 +28,16 @@ namespace On.RoR2
         public delegate int orig_GetTotalItemCountFromTeam(global::RoR2.Util.GetTotalItemCountFromTeamArgs args);
         public delegate int hook_GetTotalItemCountFromTeam(orig_GetTotalItemCountFromTeam orig, global::RoR2.Util.GetTotalItemCountFromTeamArgs args);
 
-        private static readonly List<hook_GetTotalItemCountFromTeam> getTotalItemCountFromTeamHooks = new List<hook_GetTotalItemCountFromTeam>();
+        internal static orig_GetTotalItemCountFromTeam CallGetTotalItemCountFromTeam = (args) => global::RoR2.Util.VanillaGetTotalItemCountFromTeam(args);
 
         public static event hook_GetTotalItemCountFromTeam GetTotalItemCountFromTeam
         {
-            add => getTotalItemCountFromTeamHooks.Add(value);
-            remove => getTotalItemCountFromTeamHooks.Remove(value);
-        }
-
-        internal static int CallGetTotalItemCountFromTeam(global::RoR2.Util.GetTotalItemCountFromTeamArgs args)
-        {
-            return CallGetTotalItemCountFromTeam(getTotalItemCountFromTeamHooks.Count - 1, args);
-        }
-
-        private static int CallGetTotalItemCountFromTeam(int hook, global::RoR2.Util.GetTotalItemCountFromTeamArgs args)
-        {
-            return hook < 0
-                ? global::RoR2.Util.VanillaGetTotalItemCountFromTeam(args)
-                : getTotalItemCountFromTeamHooks[hook]((args) => CallGetTotalItemCountFromTeam(hook - 1, args), args);
+            add
+            {
+                orig_GetTotalItemCountFromTeam next = CallGetTotalItemCountFromTeam;
+                CallGetTotalItemCountFromTeam = (args) => value(next, args);
+            }
+            remove => throw new NotSupportedException();
         }
     }
 
@@ -66,29 +46,16 @@ namespace On.RoR2
         public delegate void orig_ProcBarrierEnemiesOnKill(global::RoR2.DamageReport damageReport, int itemStacks, global::RoR2.CharacterBody victimBody, global::RoR2.TeamIndex attackerTeamIndex);
         public delegate void hook_ProcBarrierEnemiesOnKill(orig_ProcBarrierEnemiesOnKill orig, global::RoR2.DamageReport damageReport, int itemStacks, global::RoR2.CharacterBody victimBody, global::RoR2.TeamIndex attackerTeamIndex);
 
-        private static readonly List<hook_ProcBarrierEnemiesOnKill> procBarrierEnemiesOnKillHooks = new List<hook_ProcBarrierEnemiesOnKill>();
+        internal static orig_ProcBarrierEnemiesOnKill CallProcBarrierEnemiesOnKill = (damageReport, itemStacks, victimBody, attackerTeamIndex) => global::RoR2.GlobalEventManager.VanillaProcBarrierEnemiesOnKill(damageReport, itemStacks, victimBody, attackerTeamIndex);
 
         public static event hook_ProcBarrierEnemiesOnKill ProcBarrierEnemiesOnKill
         {
-            add => procBarrierEnemiesOnKillHooks.Add(value);
-            remove => procBarrierEnemiesOnKillHooks.Remove(value);
-        }
-
-        internal static void CallProcBarrierEnemiesOnKill(global::RoR2.DamageReport damageReport, int itemStacks, global::RoR2.CharacterBody victimBody, global::RoR2.TeamIndex attackerTeamIndex)
-        {
-            CallProcBarrierEnemiesOnKill(procBarrierEnemiesOnKillHooks.Count - 1, damageReport, itemStacks, victimBody, attackerTeamIndex);
-        }
-
-        private static void CallProcBarrierEnemiesOnKill(int hook, global::RoR2.DamageReport damageReport, int itemStacks, global::RoR2.CharacterBody victimBody, global::RoR2.TeamIndex attackerTeamIndex)
-        {
-            if (hook < 0)
+            add
             {
-                global::RoR2.GlobalEventManager.VanillaProcBarrierEnemiesOnKill(damageReport, itemStacks, victimBody, attackerTeamIndex);
+                orig_ProcBarrierEnemiesOnKill next = CallProcBarrierEnemiesOnKill;
+                CallProcBarrierEnemiesOnKill = (damageReport, itemStacks, victimBody, attackerTeamIndex) => value(next, damageReport, itemStacks, victimBody, attackerTeamIndex);
             }
-            else
-            {
-                procBarrierEnemiesOnKillHooks[hook]((damageReport, itemStacks, victimBody, attackerTeamIndex) => CallProcBarrierEnemiesOnKill(hook - 1, damageReport, itemStacks, victimBody, attackerTeamIndex), damageReport, itemStacks, victimBody, attackerTeamIndex);
-            }
+            remove => throw new NotSupportedException();
         }
     }
 
@@ -97,57 +64,31 @@ namespace On.RoR2
         public delegate void orig_GiveMoney_uint_bool(global::RoR2.CharacterMaster self, uint amount, bool bypassStatManager);
         public delegate void hook_GiveMoney_uint_bool(orig_GiveMoney_uint_bool orig, global::RoR2.CharacterMaster self, uint amount, bool bypassStatManager);
 
-        private static readonly List<hook_GiveMoney_uint_bool> giveMoney_uint_boolHooks = new List<hook_GiveMoney_uint_bool>();
+        internal static orig_GiveMoney_uint_bool CallGiveMoney_uint_bool = (self, amount, bypassStatManager) => self.VanillaGiveMoney(amount, bypassStatManager);
 
         public static event hook_GiveMoney_uint_bool GiveMoney_uint_bool
         {
-            add => giveMoney_uint_boolHooks.Add(value);
-            remove => giveMoney_uint_boolHooks.Remove(value);
-        }
-
-        internal static void CallGiveMoney_uint_bool(global::RoR2.CharacterMaster self, uint amount, bool bypassStatManager)
-        {
-            CallGiveMoney_uint_bool(giveMoney_uint_boolHooks.Count - 1, self, amount, bypassStatManager);
-        }
-
-        private static void CallGiveMoney_uint_bool(int hook, global::RoR2.CharacterMaster self, uint amount, bool bypassStatManager)
-        {
-            if (hook < 0)
+            add
             {
-                self.VanillaGiveMoney(amount, bypassStatManager);
+                orig_GiveMoney_uint_bool next = CallGiveMoney_uint_bool;
+                CallGiveMoney_uint_bool = (self, amount, bypassStatManager) => value(next, self, amount, bypassStatManager);
             }
-            else
-            {
-                giveMoney_uint_boolHooks[hook]((self, amount, bypassStatManager) => CallGiveMoney_uint_bool(hook - 1, self, amount, bypassStatManager), self, amount, bypassStatManager);
-            }
+            remove => throw new NotSupportedException();
         }
 
         public delegate void orig_AddDeployable(global::RoR2.CharacterMaster self, global::RoR2.Deployable deployable, global::RoR2.DeployableSlot slot);
         public delegate void hook_AddDeployable(orig_AddDeployable orig, global::RoR2.CharacterMaster self, global::RoR2.Deployable deployable, global::RoR2.DeployableSlot slot);
 
-        private static readonly List<hook_AddDeployable> addDeployableHooks = new List<hook_AddDeployable>();
+        internal static orig_AddDeployable CallAddDeployable = (self, deployable, slot) => self.VanillaAddDeployable(deployable, slot);
 
         public static event hook_AddDeployable AddDeployable
         {
-            add => addDeployableHooks.Add(value);
-            remove => addDeployableHooks.Remove(value);
-        }
-
-        internal static void CallAddDeployable(global::RoR2.CharacterMaster self, global::RoR2.Deployable deployable, global::RoR2.DeployableSlot slot)
-        {
-            CallAddDeployable(addDeployableHooks.Count - 1, self, deployable, slot);
-        }
-
-        private static void CallAddDeployable(int hook, global::RoR2.CharacterMaster self, global::RoR2.Deployable deployable, global::RoR2.DeployableSlot slot)
-        {
-            if (hook < 0)
+            add
             {
-                self.VanillaAddDeployable(deployable, slot);
+                orig_AddDeployable next = CallAddDeployable;
+                CallAddDeployable = (self, deployable, slot) => value(next, self, deployable, slot);
             }
-            else
-            {
-                addDeployableHooks[hook]((self, deployable, slot) => CallAddDeployable(hook - 1, self, deployable, slot), self, deployable, slot);
-            }
+            remove => throw new NotSupportedException();
         }
     }
 
@@ -156,29 +97,16 @@ namespace On.RoR2
         public delegate void orig_TakeDamageProcess(global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo);
         public delegate void hook_TakeDamageProcess(orig_TakeDamageProcess orig, global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo);
 
-        private static readonly List<hook_TakeDamageProcess> takeDamageProcessHooks = new List<hook_TakeDamageProcess>();
+        internal static orig_TakeDamageProcess CallTakeDamageProcess = (self, damageInfo) => self.VanillaTakeDamageProcess(damageInfo);
 
         public static event hook_TakeDamageProcess TakeDamageProcess
         {
-            add => takeDamageProcessHooks.Add(value);
-            remove => takeDamageProcessHooks.Remove(value);
-        }
-
-        internal static void CallTakeDamageProcess(global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo)
-        {
-            CallTakeDamageProcess(takeDamageProcessHooks.Count - 1, self, damageInfo);
-        }
-
-        private static void CallTakeDamageProcess(int hook, global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo)
-        {
-            if (hook < 0)
+            add
             {
-                self.VanillaTakeDamageProcess(damageInfo);
+                orig_TakeDamageProcess next = CallTakeDamageProcess;
+                CallTakeDamageProcess = (self, damageInfo) => value(next, self, damageInfo);
             }
-            else
-            {
-                takeDamageProcessHooks[hook]((self, damageInfo) => CallTakeDamageProcess(hook - 1, self, damageInfo), self, damageInfo);
-            }
+            remove => throw new NotSupportedException();
         }
     }
 
@@ -187,29 +115,16 @@ namespace On.RoR2
         public delegate void orig_MyFixedUpdate(global::RoR2.FogDamageController self, float deltaTime);
         public delegate void hook_MyFixedUpdate(orig_MyFixedUpdate orig, global::RoR2.FogDamageController self, float deltaTime);
 
-        private static readonly List<hook_MyFixedUpdate> myFixedUpdateHooks = new List<hook_MyFixedUpdate>();
+        internal static orig_MyFixedUpdate CallMyFixedUpdate = (self, deltaTime) => self.VanillaMyFixedUpdate(deltaTime);
 
         public static event hook_MyFixedUpdate MyFixedUpdate
         {
-            add => myFixedUpdateHooks.Add(value);
-            remove => myFixedUpdateHooks.Remove(value);
-        }
-
-        internal static void CallMyFixedUpdate(global::RoR2.FogDamageController self, float deltaTime)
-        {
-            CallMyFixedUpdate(myFixedUpdateHooks.Count - 1, self, deltaTime);
-        }
-
-        private static void CallMyFixedUpdate(int hook, global::RoR2.FogDamageController self, float deltaTime)
-        {
-            if (hook < 0)
+            add
             {
-                self.VanillaMyFixedUpdate(deltaTime);
+                orig_MyFixedUpdate next = CallMyFixedUpdate;
+                CallMyFixedUpdate = (self, deltaTime) => value(next, self, deltaTime);
             }
-            else
-            {
-                myFixedUpdateHooks[hook]((self, deltaTime) => CallMyFixedUpdate(hook - 1, self, deltaTime), self, deltaTime);
-            }
+            remove => throw new NotSupportedException();
         }
     }
 
@@ -218,24 +133,16 @@ namespace On.RoR2
         public delegate string orig_GetLocalizedStringByToken(global::RoR2.Language self, string token);
         public delegate string hook_GetLocalizedStringByToken(orig_GetLocalizedStringByToken orig, global::RoR2.Language self, string token);
 
-        private static readonly List<hook_GetLocalizedStringByToken> getLocalizedStringByTokenHooks = new List<hook_GetLocalizedStringByToken>();
+        internal static orig_GetLocalizedStringByToken CallGetLocalizedStringByToken = (self, token) => self.VanillaGetLocalizedStringByToken(token);
 
         public static event hook_GetLocalizedStringByToken GetLocalizedStringByToken
         {
-            add => getLocalizedStringByTokenHooks.Add(value);
-            remove => getLocalizedStringByTokenHooks.Remove(value);
-        }
-
-        internal static string CallGetLocalizedStringByToken(global::RoR2.Language self, string token)
-        {
-            return CallGetLocalizedStringByToken(getLocalizedStringByTokenHooks.Count - 1, self, token);
-        }
-
-        private static string CallGetLocalizedStringByToken(int hook, global::RoR2.Language self, string token)
-        {
-            return hook < 0
-                ? self.VanillaGetLocalizedStringByToken(token)
-                : getLocalizedStringByTokenHooks[hook]((self, token) => CallGetLocalizedStringByToken(hook - 1, self, token), self, token);
+            add
+            {
+                orig_GetLocalizedStringByToken next = CallGetLocalizedStringByToken;
+                CallGetLocalizedStringByToken = (self, token) => value(next, self, token);
+            }
+            remove => throw new NotSupportedException();
         }
     }
 }
@@ -247,29 +154,16 @@ namespace On.RoR2.Items
         public delegate void orig_FixedUpdate(global::RoR2.Items.ShareItemsWithEnemiesBehaviour self);
         public delegate void hook_FixedUpdate(orig_FixedUpdate orig, global::RoR2.Items.ShareItemsWithEnemiesBehaviour self);
 
-        private static readonly List<hook_FixedUpdate> fixedUpdateHooks = new List<hook_FixedUpdate>();
+        internal static orig_FixedUpdate CallFixedUpdate = (self) => self.VanillaFixedUpdate();
 
         public static event hook_FixedUpdate FixedUpdate
         {
-            add => fixedUpdateHooks.Add(value);
-            remove => fixedUpdateHooks.Remove(value);
-        }
-
-        internal static void CallFixedUpdate(global::RoR2.Items.ShareItemsWithEnemiesBehaviour self)
-        {
-            CallFixedUpdate(fixedUpdateHooks.Count - 1, self);
-        }
-
-        private static void CallFixedUpdate(int hook, global::RoR2.Items.ShareItemsWithEnemiesBehaviour self)
-        {
-            if (hook < 0)
+            add
             {
-                self.VanillaFixedUpdate();
+                orig_FixedUpdate next = CallFixedUpdate;
+                CallFixedUpdate = (self) => value(next, self);
             }
-            else
-            {
-                fixedUpdateHooks[hook]((self) => CallFixedUpdate(hook - 1, self), self);
-            }
+            remove => throw new NotSupportedException();
         }
     }
 
@@ -278,29 +172,16 @@ namespace On.RoR2.Items
         public delegate void orig_InstantiateDamagerForTeam(global::RoR2.IZone safeZone, global::RoR2.TeamIndex affectedTeam, int itemCount);
         public delegate void hook_InstantiateDamagerForTeam(orig_InstantiateDamagerForTeam orig, global::RoR2.IZone safeZone, global::RoR2.TeamIndex affectedTeam, int itemCount);
 
-        private static readonly List<hook_InstantiateDamagerForTeam> instantiateDamagerForTeamHooks = new List<hook_InstantiateDamagerForTeam>();
+        internal static orig_InstantiateDamagerForTeam CallInstantiateDamagerForTeam = (safeZone, affectedTeam, itemCount) => global::RoR2.Items.OutOfTPRadiusManager.VanillaInstantiateDamagerForTeam(safeZone, affectedTeam, itemCount);
 
         public static event hook_InstantiateDamagerForTeam InstantiateDamagerForTeam
         {
-            add => instantiateDamagerForTeamHooks.Add(value);
-            remove => instantiateDamagerForTeamHooks.Remove(value);
-        }
-
-        internal static void CallInstantiateDamagerForTeam(global::RoR2.IZone safeZone, global::RoR2.TeamIndex affectedTeam, int itemCount)
-        {
-            CallInstantiateDamagerForTeam(instantiateDamagerForTeamHooks.Count - 1, safeZone, affectedTeam, itemCount);
-        }
-
-        private static void CallInstantiateDamagerForTeam(int hook, global::RoR2.IZone safeZone, global::RoR2.TeamIndex affectedTeam, int itemCount)
-        {
-            if (hook < 0)
+            add
             {
-                global::RoR2.Items.OutOfTPRadiusManager.VanillaInstantiateDamagerForTeam(safeZone, affectedTeam, itemCount);
+                orig_InstantiateDamagerForTeam next = CallInstantiateDamagerForTeam;
+                CallInstantiateDamagerForTeam = (safeZone, affectedTeam, itemCount) => value(next, safeZone, affectedTeam, itemCount);
             }
-            else
-            {
-                instantiateDamagerForTeamHooks[hook]((safeZone, affectedTeam, itemCount) => CallInstantiateDamagerForTeam(hook - 1, safeZone, affectedTeam, itemCount), safeZone, affectedTeam, itemCount);
-            }
+            remove => throw new NotSupportedException();
         }
     }
 }
@@ -312,52 +193,31 @@ namespace On.RoR2.CharacterAI
         public delegate void orig_ManagedFixedUpdate(global::RoR2.CharacterAI.BaseAI self, float deltaTime);
         public delegate void hook_ManagedFixedUpdate(orig_ManagedFixedUpdate orig, global::RoR2.CharacterAI.BaseAI self, float deltaTime);
 
-        private static readonly List<hook_ManagedFixedUpdate> managedFixedUpdateHooks = new List<hook_ManagedFixedUpdate>();
+        internal static orig_ManagedFixedUpdate CallManagedFixedUpdate = (self, deltaTime) => self.VanillaManagedFixedUpdate(deltaTime);
 
         public static event hook_ManagedFixedUpdate ManagedFixedUpdate
         {
-            add => managedFixedUpdateHooks.Add(value);
-            remove => managedFixedUpdateHooks.Remove(value);
-        }
-
-        internal static void CallManagedFixedUpdate(global::RoR2.CharacterAI.BaseAI self, float deltaTime)
-        {
-            CallManagedFixedUpdate(managedFixedUpdateHooks.Count - 1, self, deltaTime);
-        }
-
-        private static void CallManagedFixedUpdate(int hook, global::RoR2.CharacterAI.BaseAI self, float deltaTime)
-        {
-            if (hook < 0)
+            add
             {
-                self.VanillaManagedFixedUpdate(deltaTime);
+                orig_ManagedFixedUpdate next = CallManagedFixedUpdate;
+                CallManagedFixedUpdate = (self, deltaTime) => value(next, self, deltaTime);
             }
-            else
-            {
-                managedFixedUpdateHooks[hook]((self, deltaTime) => CallManagedFixedUpdate(hook - 1, self, deltaTime), self, deltaTime);
-            }
+            remove => throw new NotSupportedException();
         }
 
         public delegate global::RoR2.HurtBox orig_FindEnemyHurtBox(global::RoR2.CharacterAI.BaseAI self, float maxDistance, bool full360Vision, bool filterByLoS);
         public delegate global::RoR2.HurtBox hook_FindEnemyHurtBox(orig_FindEnemyHurtBox orig, global::RoR2.CharacterAI.BaseAI self, float maxDistance, bool full360Vision, bool filterByLoS);
 
-        private static readonly List<hook_FindEnemyHurtBox> findEnemyHurtBoxHooks = new List<hook_FindEnemyHurtBox>();
+        internal static orig_FindEnemyHurtBox CallFindEnemyHurtBox = (self, maxDistance, full360Vision, filterByLoS) => self.VanillaFindEnemyHurtBox(maxDistance, full360Vision, filterByLoS);
 
         public static event hook_FindEnemyHurtBox FindEnemyHurtBox
         {
-            add => findEnemyHurtBoxHooks.Add(value);
-            remove => findEnemyHurtBoxHooks.Remove(value);
-        }
-
-        internal static global::RoR2.HurtBox CallFindEnemyHurtBox(global::RoR2.CharacterAI.BaseAI self, float maxDistance, bool full360Vision, bool filterByLoS)
-        {
-            return CallFindEnemyHurtBox(findEnemyHurtBoxHooks.Count - 1, self, maxDistance, full360Vision, filterByLoS);
-        }
-
-        private static global::RoR2.HurtBox CallFindEnemyHurtBox(int hook, global::RoR2.CharacterAI.BaseAI self, float maxDistance, bool full360Vision, bool filterByLoS)
-        {
-            return hook < 0
-                ? self.VanillaFindEnemyHurtBox(maxDistance, full360Vision, filterByLoS)
-                : findEnemyHurtBoxHooks[hook]((self, maxDistance, full360Vision, filterByLoS) => CallFindEnemyHurtBox(hook - 1, self, maxDistance, full360Vision, filterByLoS), self, maxDistance, full360Vision, filterByLoS);
+            add
+            {
+                orig_FindEnemyHurtBox next = CallFindEnemyHurtBox;
+                CallFindEnemyHurtBox = (self, maxDistance, full360Vision, filterByLoS) => value(next, self, maxDistance, full360Vision, filterByLoS);
+            }
+            remove => throw new NotSupportedException();
         }
     }
 }
