@@ -100,7 +100,7 @@ public static class Host
             for (int x = 0; x < size; x++)
             {
                 float distance = (float)Math.Sqrt((x - 15.5) * (x - 15.5) + (y - 15.5) * (y - 15.5));
-                bool rune = Math.Abs(x - 16) <= 1 && Math.Abs(y - 16) <= 5 || Math.Abs(y - 16) <= 1 && Math.Abs(x - 16) <= 5;
+                bool rune = Math.Abs(x - 16) <= 1 && Math.Abs(y - 16) <= 5 || Math.Abs(y - 16) <= 1 && Math.Abs(x - 16) <= 6;
                 pixels[y * size + x] = distance > 14f ? new Color32(255, 255, 255, 0)
                     : distance > 11.5f || rune ? new Color32(170, 220, 40, 255)
                     : new Color32((byte)(100 + y), (byte)(100 + y), (byte)(104 + y), 255);

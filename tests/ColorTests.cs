@@ -48,13 +48,15 @@ public class ColorTests : PluginTest
         Assert.Same(rain.pickupIconSprite, pickup.iconSprite);
         Assert.Same(rain.pickupIconSprite.texture, pickup.iconTexture);
         Assert.Same(Items.BarrierEnemiesOnKill.pickupIconSprite, BuffCatalog.buffDefs[0].iconSprite);
-        // Transparent ground, stone, the rune cross in the middle and the rune rim at the edge.
+        // Transparent ground, stone, the rune cross in the middle and the rune rim at the edge. The
+        // cross's right tip lies 6 pixels from transparency, the pixel beside it 7.
         Assert.Equal(new Color32(255, 255, 255, 0), pixels[0]);
         Assert.Equal((Color32)RainStone, pixels[8 * 32 + 16]);
         Color rune = Color.Lerp(Color.white * 0.75f, Color.white, 220f / 255f);
         rune.a = 1f;
         Assert.Equal((Color32)rune, pixels[16 * 32 + 21]);
         Assert.Equal((Color32)Color.Lerp(RainStone, Color.white, 0.35f), pixels[4 * 32 + 16]);
+        Assert.Equal(pixels[4 * 32 + 16], pixels[16 * 32 + 22]);
         foreach (string file in new[] { "Hex of Rain original.png", "Hex of Rain recolored.png" })
         {
             byte[] png = File.ReadAllBytes(Path.Combine(ConfigPath, "HexTweaksIcons", file));

@@ -83,16 +83,18 @@ public class GameplayTests : PluginTest
         exponential.SetValue(fog, true);
         try
         {
-            fog.MyFixedUpdate(1f);
-            fog.MyFixedUpdate(1f);
+            for (int tick = 0; tick < 3; tick++)
+            {
+                fog.MyFixedUpdate(1f);
+            }
         }
         finally
         {
             exponential.SetValue(fog, false);
         }
-        // Vanilla would take 5 x 2.5 on the second tick from both.
-        Assert.Equal(100f - 5f - 5f * 1.5f, one.healthComponent.health, 3);
-        Assert.Equal(100f - 5f - 5f * 2f, two.healthComponent.health, 3);
+        // Vanilla would take 5 x 2.5 and then 5 x 2.5^2 from both.
+        Assert.Equal(100f - 5f - 5f * 1.5f - 5f * 1.5f * 1.5f, one.healthComponent.health, 3);
+        Assert.Equal(100f - 5f - 5f * 2f - 5f * 2f * 2f, two.healthComponent.health, 3);
     }
 
     [Fact]
