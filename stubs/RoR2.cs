@@ -458,7 +458,7 @@ namespace RoR2
     {
         private readonly Dictionary<CharacterBody, int> characterBodyToStacks = new Dictionary<CharacterBody, int>();
         private readonly List<IZone> safeZones = new List<IZone>();
-        private bool incrementExponentially;
+        private bool incrementExponentially = false;
         private float tickPeriodSeconds = 1f;
         private float timer;
 
