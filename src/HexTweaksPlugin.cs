@@ -13,7 +13,6 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using RuntimeAddressableAssets = UnityEngine.AddressableAssets.Addressables;
 
 namespace HexTweaks
 {
@@ -265,7 +264,7 @@ namespace HexTweaks
             AssetReferenceT<Sprite> reference = def.GetIconReference();
             if (reference != null && reference.RuntimeKeyIsValid())
             {
-                AsyncOperationHandle<Sprite> op = RuntimeAddressableAssets.LoadAssetAsync<Sprite>(reference.RuntimeKey);
+                AsyncOperationHandle<Sprite> op = Addressables.LoadAssetAsync<Sprite>(reference.RuntimeKey);
                 op.Completed += handle =>
                 {
                     // The iconSprite check keeps an icon that was set earlier, such as the
@@ -851,7 +850,7 @@ namespace HexTweaks
                 AssetReferenceT<Sprite> reference = item.GetIconReference();
                 if (reference != null && reference.RuntimeKeyIsValid())
                 {
-                    AsyncOperationHandle<Sprite> op = RuntimeAddressableAssets.LoadAssetAsync<Sprite>(reference.RuntimeKey);
+                    AsyncOperationHandle<Sprite> op = Addressables.LoadAssetAsync<Sprite>(reference.RuntimeKey);
                     op.Completed += handle =>
                     {
                         if (handle.Status == AsyncOperationStatus.Succeeded)
