@@ -18,7 +18,7 @@ namespace HexTweaks
 {
     [BepInDependency("com.bepis.r2api.content_management")]
     [BepInDependency("com.bepis.r2api.recalculatestats")]
-    [BepInDependency("droppod.lookingglass", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(LookingGlassGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     public class HexTweaksPlugin : BaseUnityPlugin
     {
