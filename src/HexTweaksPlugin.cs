@@ -101,7 +101,7 @@ namespace HexTweaks
 
         // Set while a Hex of Patience fog controller ticks, so its damage can be rescaled
         // in HealthComponent_TakeDamageProcess.
-        private static HolderOnlyMarker tickingPatienceController;
+        private static HolderOnlyMarker tickingHolderOnlyMarker;
 
         private static readonly int ColorId = Shader.PropertyToID("_Color");
         private static readonly int EmColorId = Shader.PropertyToID("_EmColor");
@@ -340,10 +340,10 @@ namespace HexTweaks
                     // Multiplicative per stack: 0.25 with 2 stacks keeps 0.75^2 = 0.5625 of the
                     // gold. Clamp01 keeps the factor between 0 and 1 even for configured values
                     // outside that range.
-                    float reduction = Mathf.Pow(Mathf.Clamp01(1f - greedGoldReductionPerStack.Value), stacks);
+                    float keptShare = Mathf.Pow(Mathf.Clamp01(1f - greedGoldReductionPerStack.Value), stacks);
                     // Rounded to the nearest whole coin. For example, 3 gold at 0.5625 becomes 2,
                     // and 1 gold at 0.25 becomes 0.
-                    amount = (uint)Mathf.RoundToInt(amount * reduction);
+                    amount = (uint)Mathf.RoundToInt(amount * keptShare);
                 }
             }
             orig(self, amount, bypassStatManager);
@@ -415,9 +415,9 @@ namespace HexTweaks
         {
             // Runs first, so the Rain and Strife multipliers below apply on top of the rescaled
             // fog damage rather than being undone by it.
-            if (tickingPatienceController && self.body)
+            if (tickingHolderOnlyMarker && self.body)
             {
-                damageInfo.damage *= GetOwnStacksPatienceMultiplier(tickingPatienceController, self.body);
+                damageInfo.damage *= GetOwnStacksPatienceMultiplier(tickingHolderOnlyMarker, self.body);
             }
 
             Inventory holderInventory = self.body ? self.body.inventory : null;
@@ -502,7 +502,7 @@ namespace HexTweaks
         /// </summary>
         private void FogDamageController_MyFixedUpdate(On.RoR2.FogDamageController.orig_MyFixedUpdate orig, FogDamageController self, float deltaTime)
         {
-            tickingPatienceController = self.GetComponent<HolderOnlyMarker>();
+            tickingHolderOnlyMarker = self.GetComponent<HolderOnlyMarker>();
             try
             {
                 orig(self, deltaTime);
@@ -511,7 +511,7 @@ namespace HexTweaks
             {
                 // Cleared in finally, so that an exception inside orig never leaves later,
                 // unrelated damage rescaled as fog damage.
-                tickingPatienceController = null;
+                tickingHolderOnlyMarker = null;
             }
         }
 
@@ -923,11 +923,11 @@ namespace HexTweaks
                 string dir = Path.Combine(Paths.ConfigPath, "HexTweaksIcons");
                 Directory.CreateDirectory(dir);
                 // Dump both the pixels ClassifyIcon saw and the drawn recolor.
-                Texture2D diff = new Texture2D(width, height, TextureFormat.RGBA32, false);
-                diff.SetPixels32(hex.originalIconPixels);
-                File.WriteAllBytes(Path.Combine(dir, hex.name + " original.png"), diff.EncodeToPNG());
+                Texture2D originalTexture = new Texture2D(width, height, TextureFormat.RGBA32, false);
+                originalTexture.SetPixels32(hex.originalIconPixels);
+                File.WriteAllBytes(Path.Combine(dir, hex.name + " original.png"), originalTexture.EncodeToPNG());
                 File.WriteAllBytes(Path.Combine(dir, hex.name + " recolored.png"), source.EncodeToPNG());
-                Destroy(diff);
+                Destroy(originalTexture);
             }
         }
 
@@ -1247,9 +1247,9 @@ namespace HexTweaks
 
         private static class LookingGlassStats
         {
-            public static void Register(HexTweaksPlugin p)
+            public static void Register(HexTweaksPlugin plugin)
             {
-                if (p.rainEnabled.Value && DLC4Content.Items.IncreasedDifficulty)
+                if (plugin.rainEnabled.Value && DLC4Content.Items.IncreasedDifficulty)
                 {
                     LookingGlass.ItemStatsNameSpace.ItemStatsDef def = new LookingGlass.ItemStatsNameSpace.ItemStatsDef();
                     AddStat(def, "Damage Taken: ", LookingGlass.ItemStatsNameSpace.ItemStatsDef.ValueType.Death, LookingGlass.ItemStatsNameSpace.ItemStatsDef.MeasurementUnits.Percentage);
@@ -1259,50 +1259,50 @@ namespace HexTweaks
                     AddStat(def, "Move Speed Reduction: ", LookingGlass.ItemStatsNameSpace.ItemStatsDef.ValueType.Death, LookingGlass.ItemStatsNameSpace.ItemStatsDef.MeasurementUnits.Percentage);
                     def.calculateValuesFlat = count => new List<float>
                     {
-                        p.rainDamagePerStack.Value * count,
-                        MultiplicativeReduction(p.rainDamageDealtReductionPerStack.Value, count),
-                        p.rainCooldownPerStack.Value * count,
-                        1f - 1f / (1f + p.rainAttackSpeedReductionPerStack.Value * count),
-                        1f - 1f / (1f + p.rainMoveSpeedReductionPerStack.Value * count)
+                        plugin.rainDamagePerStack.Value * count,
+                        MultiplicativeReduction(plugin.rainDamageDealtReductionPerStack.Value, count),
+                        plugin.rainCooldownPerStack.Value * count,
+                        1f - 1f / (1f + plugin.rainAttackSpeedReductionPerStack.Value * count),
+                        1f - 1f / (1f + plugin.rainMoveSpeedReductionPerStack.Value * count)
                     };
                     // Overwrites the overlay's definition for this item, indexed by ItemIndex.
                     // Registration happens once, so the enabled flags are read at that moment.
                     LookingGlass.ItemStatsNameSpace.ItemDefinitions.allItemDefinitions[(int)DLC4Content.Items.IncreasedDifficulty.itemIndex] = def;
                 }
 
-                if (p.strifeEnabled.Value && DLC4Content.Items.HexMountain)
+                if (plugin.strifeEnabled.Value && DLC4Content.Items.HexMountain)
                 {
                     LookingGlass.ItemStatsNameSpace.ItemStatsDef def = new LookingGlass.ItemStatsNameSpace.ItemStatsDef();
                     AddStat(def, "Boss Damage Taken: ", LookingGlass.ItemStatsNameSpace.ItemStatsDef.ValueType.Death, LookingGlass.ItemStatsNameSpace.ItemStatsDef.MeasurementUnits.Percentage);
                     AddStat(def, "Less Damage Dealt to Bosses: ", LookingGlass.ItemStatsNameSpace.ItemStatsDef.ValueType.Death, LookingGlass.ItemStatsNameSpace.ItemStatsDef.MeasurementUnits.Percentage);
                     def.calculateValuesFlat = count => new List<float>
                     {
-                        p.strifeDamagePerStack.Value * count,
-                        MultiplicativeReduction(p.strifeBossDamageDealtReductionPerStack.Value, count)
+                        plugin.strifeDamagePerStack.Value * count,
+                        MultiplicativeReduction(plugin.strifeBossDamageDealtReductionPerStack.Value, count)
                     };
                     LookingGlass.ItemStatsNameSpace.ItemDefinitions.allItemDefinitions[(int)DLC4Content.Items.HexMountain.itemIndex] = def;
                 }
 
-                if (p.ossificationEnabled.Value && DLC4Content.Items.BarrierEnemiesOnKill)
+                if (plugin.ossificationEnabled.Value && DLC4Content.Items.BarrierEnemiesOnKill)
                 {
                     LookingGlass.ItemStatsNameSpace.ItemStatsDef def = new LookingGlass.ItemStatsNameSpace.ItemStatsDef();
                     AddStat(def, "Less Damage Dealt After Kill: ", LookingGlass.ItemStatsNameSpace.ItemStatsDef.ValueType.Death, LookingGlass.ItemStatsNameSpace.ItemStatsDef.MeasurementUnits.Percentage);
                     AddStat(def, "Duration: ", LookingGlass.ItemStatsNameSpace.ItemStatsDef.ValueType.Utility, LookingGlass.ItemStatsNameSpace.ItemStatsDef.MeasurementUnits.Seconds);
                     def.calculateValuesFlat = count => new List<float>
                     {
-                        Mathf.Clamp01(p.ossificationDamageReduction.Value),
-                        p.ossificationDuration.Value + p.ossificationDurationPerStack.Value * (count - 1)
+                        Mathf.Clamp01(plugin.ossificationDamageReduction.Value),
+                        plugin.ossificationDuration.Value + plugin.ossificationDurationPerStack.Value * (count - 1)
                     };
                     LookingGlass.ItemStatsNameSpace.ItemDefinitions.allItemDefinitions[(int)DLC4Content.Items.BarrierEnemiesOnKill.itemIndex] = def;
                 }
 
-                if (p.greedEnabled.Value && DLC4Content.Items.ShareItemsWithEnemies)
+                if (plugin.greedEnabled.Value && DLC4Content.Items.ShareItemsWithEnemies)
                 {
                     LookingGlass.ItemStatsNameSpace.ItemStatsDef def = new LookingGlass.ItemStatsNameSpace.ItemStatsDef();
                     AddStat(def, "Gold Reduction: ", LookingGlass.ItemStatsNameSpace.ItemStatsDef.ValueType.Gold, LookingGlass.ItemStatsNameSpace.ItemStatsDef.MeasurementUnits.Percentage);
                     def.calculateValuesFlat = count => new List<float>
                     {
-                        MultiplicativeReduction(p.greedGoldReductionPerStack.Value, count)
+                        MultiplicativeReduction(plugin.greedGoldReductionPerStack.Value, count)
                     };
                     LookingGlass.ItemStatsNameSpace.ItemDefinitions.allItemDefinitions[(int)DLC4Content.Items.ShareItemsWithEnemies.itemIndex] = def;
                 }
