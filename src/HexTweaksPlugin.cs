@@ -1170,16 +1170,14 @@ namespace HexTweaks
                         switch (shader.GetPropertyType(pi))
                         {
                             case UnityEngine.Rendering.ShaderPropertyType.Color:
-                                Color c = material.GetColor(pname);
-                                value = c.ToString();
+                                value = material.GetColor(pname).ToString();
                                 break;
                             case UnityEngine.Rendering.ShaderPropertyType.Texture:
                                 Texture tex = material.GetTexture(pname);
                                 value = tex ? tex.name : "none";
                                 break;
                             case UnityEngine.Rendering.ShaderPropertyType.Vector:
-                                Vector4 v = material.GetVector(pname);
-                                value = v.ToString();
+                                value = material.GetVector(pname).ToString();
                                 break;
                             default:
                                 // Property types not handled above, such as float and range, are
