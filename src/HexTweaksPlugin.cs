@@ -635,7 +635,7 @@ namespace HexTweaks
                     return string.Format(
                         "After killing an enemy, you deal <style=cDeath>{0}</style> less damage for " +
                         "<style=cIsUtility>{1:0.#}s</style> <style=cStack>(+{2:0.#}s per stack)</style>.",
-                        Mathf.RoundToInt(ossificationDamageReduction.Value * 100f) + "%", ossificationDuration.Value,
+                        Pct(ossificationDamageReduction.Value), ossificationDuration.Value,
                         ossificationDurationPerStack.Value);
                 case "ITEM_SHAREITEMS_PICKUP":
                     if (!greedEnabled.Value)
@@ -648,7 +648,7 @@ namespace HexTweaks
                     {
                         break;
                     }
-                    string goldPct = Mathf.RoundToInt(greedGoldReductionPerStack.Value * 100f) + "%";
+                    string goldPct = Pct(greedGoldReductionPerStack.Value);
                     return "You earn <style=cDeath>" + goldPct + "</style> <style=cStack>(+" + goldPct + " per stack, multiplicative)</style> less gold.";
                 case "ITEM_MIMICRY_PICKUP":
                     if (!mimicryEnabled.Value)
