@@ -171,6 +171,12 @@ public static class Host
         return ai;
     }
 
+    // The Player team's stacks of the item, as the game counts them.
+    public static int TeamCount(ItemDef item)
+    {
+        return Util.GetTotalItemCountFromTeam(new Util.GetTotalItemCountFromTeamArgs { teamIndex = TeamIndex.Player, itemIndex = item.itemIndex });
+    }
+
     public static void Hit(CharacterBody victim, CharacterBody attacker, float damage)
     {
         victim.healthComponent.TakeDamage(new DamageInfo { damage = damage, attacker = attacker ? attacker.gameObject : null });

@@ -19,7 +19,7 @@ Console.WriteLine("Loaded " + HexTweaks.HexTweaksPlugin.PluginName + "; config: 
 Console.WriteLine("\n== Hex of Rain ==");
 CharacterBody rain = Host.MakeBody("Rain", TeamIndex.Player, new Vector3(), (Items.IncreasedDifficulty, 2), (Items.Mimicry, 1));
 CharacterBody plain = Host.MakeBody("Plain", TeamIndex.Player, new Vector3());
-Console.WriteLine("Team count of Rain: " + TeamCount(Items.IncreasedDifficulty) + "; of Mimicry: " + TeamCount(Items.Mimicry));
+Console.WriteLine("Team count of Rain: " + Host.TeamCount(Items.IncreasedDifficulty) + "; of Mimicry: " + Host.TeamCount(Items.Mimicry));
 Console.WriteLine($"Holder: damage {rain.damage}, attack speed {rain.attackSpeed:0.###}, move speed {rain.moveSpeed:0.###}, cooldowns x{rain.skillCooldownScale:0.###}");
 Console.WriteLine($"Without Rain: damage {plain.damage}, attack speed {plain.attackSpeed}, move speed {plain.moveSpeed}, cooldowns x{plain.skillCooldownScale}");
 Host.Hit(rain, null, 10f);
@@ -31,7 +31,7 @@ Console.WriteLine("\n== Hex of Patience ==");
 CharacterBody one = Host.MakeBody("OneStack", TeamIndex.Player, new Vector3(50f, 0f, 0f), (Items.OutOfTPRadius, 1));
 CharacterBody two = Host.MakeBody("TwoStacks", TeamIndex.Player, new Vector3(0f, 50f, 0f), (Items.OutOfTPRadius, 2));
 CharacterBody ally = Host.MakeBody("Ally", TeamIndex.Player, new Vector3(0f, 0f, 50f));
-OutOfTPRadiusManager.InstantiateDamagerForTeam(new SphereZone(new Vector3(), 10f), TeamIndex.Player, TeamCount(Items.OutOfTPRadius));
+OutOfTPRadiusManager.InstantiateDamagerForTeam(new SphereZone(new Vector3(), 10f), TeamIndex.Player, Host.TeamCount(Items.OutOfTPRadius));
 FogDamageController fog = OutOfTPRadiusManager.GetFogDamageController(TeamIndex.Player);
 for (int tick = 1; tick <= 3; tick++)
 {
@@ -45,7 +45,7 @@ CharacterBody strife = Host.MakeBody("Strife", TeamIndex.Player, new Vector3(), 
 CharacterBody boss = Host.MakeBody("Boss", TeamIndex.Monster, new Vector3());
 boss.isBoss = true;
 CharacterBody grunt = Host.MakeBody("Grunt", TeamIndex.Monster, new Vector3());
-Console.WriteLine("Team count of Strife: " + TeamCount(Items.HexMountain));
+Console.WriteLine("Team count of Strife: " + Host.TeamCount(Items.HexMountain));
 Host.Hit(strife, boss, 10f);
 Console.WriteLine($"A boss's 10 damage hit takes {100f - strife.healthComponent.health:0.##} from the holder");
 Host.Hit(boss, strife, 10f);
@@ -145,11 +145,6 @@ while (!enter.IsCompleted)
     Thread.Sleep(50);
 }
 UnityEngine.Object.Destroy(Host.PluginObject);
-
-static int TeamCount(ItemDef item)
-{
-    return Util.GetTotalItemCountFromTeam(new Util.GetTotalItemCountFromTeamArgs { teamIndex = TeamIndex.Player, itemIndex = item.itemIndex });
-}
 
 static string Name(HurtBox hurtBox)
 {

@@ -36,8 +36,8 @@ public class GameplayTests : PluginTest
     {
         CharacterBody holder = Host.MakeBody("Holder", TeamIndex.Player, Far, (Items.IncreasedDifficulty, 2), (Items.Mimicry, 1));
         CharacterBody other = Host.MakeBody("Other", TeamIndex.Player, Far);
-        Assert.Equal(0, TeamCount(Items.IncreasedDifficulty));
-        Assert.Equal(1, TeamCount(Items.Mimicry));
+        Assert.Equal(0, Host.TeamCount(Items.IncreasedDifficulty));
+        Assert.Equal(1, Host.TeamCount(Items.Mimicry));
         Assert.Equal(12f * 0.64f, holder.damage, 4);
         Assert.Equal(1f / 1.2f, holder.attackSpeed, 4);
         Assert.Equal(7f / 1.2f, holder.moveSpeed, 4);
@@ -104,7 +104,7 @@ public class GameplayTests : PluginTest
         CharacterBody boss = Host.MakeBody("Boss", TeamIndex.Monster, Far);
         boss.isBoss = true;
         CharacterBody grunt = Host.MakeBody("Grunt", TeamIndex.Monster, Far);
-        Assert.Equal(0, TeamCount(Items.HexMountain));
+        Assert.Equal(0, Host.TeamCount(Items.HexMountain));
         Host.Hit(holder, boss, 10f);
         Host.Hit(holder, grunt, 10f);
         Host.Hit(boss, holder, 10f);
@@ -205,14 +205,14 @@ public class GameplayTests : PluginTest
         boss.isBoss = true;
         With("Hex of Rain", "Enabled", false, () =>
         {
-            Assert.Equal(2, TeamCount(Items.IncreasedDifficulty));
+            Assert.Equal(2, Host.TeamCount(Items.IncreasedDifficulty));
             player.RecalculateStats();
             Assert.Equal((12f, 1f, 7f, 1f), (player.damage, player.attackSpeed, player.moveSpeed, player.skillCooldownScale));
             Assert.Equal("The storm grows fiercer.", Text("ITEM_INCREASEDDIFFICULTY_PICKUP"));
         });
         With("Hex of Strife", "Enabled", false, () =>
         {
-            Assert.Equal(1, TeamCount(Items.HexMountain));
+            Assert.Equal(1, Host.TeamCount(Items.HexMountain));
             Host.Hit(boss, player, 10f);
             Assert.Equal(90f, boss.healthComponent.health, 3);
             Assert.StartsWith("Adds a", Text("ITEM_HEXMOUNTAIN_DESC"));

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using BepInEx.Configuration;
-using RoR2;
 using Xunit;
 
 // The plugin's hooks are static, so it is loaded once for the whole run and the tests take turns.
@@ -46,11 +45,6 @@ public abstract class PluginTest
         {
             entry.Value = old;
         }
-    }
-
-    protected static int TeamCount(ItemDef item, TeamIndex team = TeamIndex.Player)
-    {
-        return Util.GetTotalItemCountFromTeam(new Util.GetTotalItemCountFromTeamArgs { teamIndex = team, itemIndex = item.itemIndex });
     }
 
     protected static string Text(string token)
