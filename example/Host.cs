@@ -166,7 +166,6 @@ public static class Host
         CharacterBody body = MakeBody(name, team, position);
         body.gameObject.AddComponent<Deployable>();
         BaseAI ai = body.master.gameObject.AddComponent<BaseAI>();
-        ai.master = body.master;
         ai.body = body;
         return ai;
     }

@@ -1,7 +1,9 @@
 // The start: loads the plugin as BepInEx would, loads the game's content, makes the game's calls
 // for each of the plugin's jobs and prints what comes back, then steps frames until Enter.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using LookingGlass.ItemStatsNameSpace;
@@ -74,7 +76,6 @@ greed.master.GiveMoney(100);
 Console.WriteLine("100 gold with 2 stacks gives " + greed.master.money);
 ShareItemsWithEnemiesBehaviour share = greed.gameObject.AddComponent<ShareItemsWithEnemiesBehaviour>();
 share.body = greed;
-share.stack = 2;
 greed.gameObject.SendMessage("FixedUpdate");
 Console.WriteLine("Monster's Mimicry count after item sharing: " + monster.inventory.GetItemCountTotal(Items.Mimicry.itemIndex));
 Host.Clear();
@@ -127,7 +128,8 @@ Console.WriteLine("\n== LookingGlass stats at 2 stacks ==");
 foreach (ItemDef item in new[] { Items.IncreasedDifficulty, Items.HexMountain, Items.BarrierEnemiesOnKill, Items.ShareItemsWithEnemies })
 {
     ItemStatsDef stats = ItemDefinitions.allItemDefinitions[(int)item.itemIndex];
-    Console.WriteLine(item.name + ": " + string.Join(", ", stats.descriptions.ConvertAll(d => d + stats.calculateValuesFlat(2)[stats.descriptions.IndexOf(d)])));
+    List<float> values = stats.calculateValuesFlat(2);
+    Console.WriteLine(item.name + ": " + string.Join(", ", stats.descriptions.Select((description, i) => description + values[i])));
 }
 
 Console.WriteLine("\nEdit " + Host.Plugin.Config.ConfigFilePath + " to see the colors change; press Enter to quit.");

@@ -514,7 +514,6 @@ namespace RoR2.Items
     public class ShareItemsWithEnemiesBehaviour : MonoBehaviour
     {
         public CharacterBody body;
-        public int stack;
 
         private void FixedUpdate()
         {
@@ -527,9 +526,13 @@ namespace RoR2.Items
             foreach (TeamComponent member in TeamComponent.GetTeamMembers(TeamIndex.Monster))
             {
                 Inventory enemy = member.body ? member.body.inventory : null;
+                if (!enemy)
+                {
+                    continue;
+                }
                 foreach (KeyValuePair<ItemIndex, int> item in body.inventory.itemStacks.ToList())
                 {
-                    if (enemy && item.Key != DLC4Content.Items.ShareItemsWithEnemies.itemIndex)
+                    if (item.Key != DLC4Content.Items.ShareItemsWithEnemies.itemIndex)
                     {
                         enemy.itemStacks[item.Key] = Math.Max(enemy.GetItemCountTotal(item.Key), item.Value);
                     }
@@ -599,7 +602,6 @@ namespace RoR2.CharacterAI
             }
         }
 
-        public CharacterMaster master;
         public CharacterBody body;
         public Target currentEnemy = new Target();
         public float enemyAttention;
